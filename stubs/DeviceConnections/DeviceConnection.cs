@@ -110,9 +110,6 @@ namespace DeviceConnections
         private TcpClient _client;
         private StreamWriter _writer;
 
-        /// <summary>
-        /// Builds the device from its row of devices
-        /// </summary>
         public DeviceConnection(DataRow row)
         {
             IdDevice = row["idDevices"].ToString();
@@ -151,11 +148,8 @@ namespace DeviceConnections
         {
             try
             {
-                _client = new TcpClient();
-                if (!_client.ConnectAsync(Ip, Port).Wait(3000))
-                    throw new TimeoutException("No answer from " + Ip + ":" + Port);
-                _writer = new StreamWriter(_client.GetStream());
-                _writer.AutoFlush = true;
+                _client = new TcpClient(Ip, Port);
+                _writer = new StreamWriter(_client.GetStream()) { AutoFlush = true };
                 Connected = true;
                 new Thread(ReadLines) { IsBackground = true }.Start();
                 OnConnect?.Invoke(this, NewEvent(""));
@@ -276,22 +270,14 @@ namespace DeviceConnections
                     break;
                 case "OnLprPlateReceived":
                     // the last word is the image file, the words before it the plate
-                    LprPlateReceived plate = new LprPlateReceived();
-                    plate.IdDevice = IdDevice;
-                    plate.Ip = Ip;
-                    plate.DeviceName = Name;
+                    LprPlateReceived plate = new LprPlateReceived { IdDevice = IdDevice, Ip = Ip, DeviceName = Name, FileName = words[words.Length - 1] };
                     plate.Plate = string.Join(" ", words, 0, words.Length - 1);
-                    plate.FileName = words[words.Length - 1];
                     OnLprPlateReceived?.Invoke(this, plate);
                     break;
                 case "OnCountPeopleReceived":
-                    CountPeopleReceived count = new CountPeopleReceived();
-                    count.IdDevice = IdDevice;
-                    count.Ip = Ip;
-                    count.DeviceName = Name;
+                    CountPeopleReceived count = new CountPeopleReceived { IdDevice = IdDevice, Ip = Ip, DeviceName = Name, Str = line };
                     count.NumberEntries = e.Input;
                     count.NumberExits = e.State;
-                    count.Str = line;
                     OnCountPeopleReceived?.Invoke(this, count);
                     break;
                 default:

@@ -35,8 +35,7 @@ namespace PanelDeviceConnection
         {
             try
             {
-                _writer = new StreamWriter(new TcpClient(IpPanel, _port).GetStream());
-                _writer.AutoFlush = true;
+                _writer = new StreamWriter(new TcpClient(IpPanel, _port).GetStream()) { AutoFlush = true };
                 OnConnect?.Invoke(IpPanel);
             }
             catch (Exception ex)

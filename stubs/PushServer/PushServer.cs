@@ -50,8 +50,7 @@ namespace PushServer
         private void Read(TcpClient client)
         {
             StreamReader reader = new StreamReader(client.GetStream());
-            StreamWriter writer = new StreamWriter(client.GetStream());
-            writer.AutoFlush = true;
+            StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
             string line;
             while ((line = reader.ReadLine()) != null)
             {

@@ -3,9 +3,6 @@ using AccessLogic.AccessEntities;
 
 namespace AccessLogic
 {
-    /// <summary>
-    /// The site's data: every table class built on one DataLayer
-    /// </summary>
     public class AccessTrack
     {
         public DataLayer DataLayer;

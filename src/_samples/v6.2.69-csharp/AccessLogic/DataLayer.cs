@@ -5,9 +5,6 @@ using System.IO;
 
 namespace AccessLogic
 {
-    /// <summary>
-    /// Access to the SQLite database, one connection a call
-    /// </summary>
     public class DataLayer
     {
         private string _connectionString;

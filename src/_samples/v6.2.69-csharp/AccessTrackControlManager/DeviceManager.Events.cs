@@ -110,9 +110,6 @@ namespace AccessTrackControlManager
             VerifyUserAccess(idDevice, code);
         }
 
-        /// <summary>
-        /// Exit button: opens the relay it names
-        /// </summary>
         private void _device_OnKimaldiButtonClick(object sender, DeviceEventReceived e)
         {
             _acTrack.Devs.GrantAccess(e.IdDevice, (DeviceConnection)sender, e.Input);
@@ -145,7 +142,7 @@ namespace AccessTrackControlManager
             {
                 foreach (ParkingLotsPanels lotPanel in _acTrack.ParkingLotsPanels.GetAllParkingLotsPanelsColl())
                 {
-                    if (lotPanel.IdDevices == e.IdDevice && _panelsList.ContainsKey(lotPanel.DisplayPanel.IdPanels))
+                    if (lotPanel.IdDevices == e.IdDevice)
                     {
                         _panelsList[lotPanel.DisplayPanel.IdPanels].SendText(lotPanel.FreePlaces.ToString());
                     }
@@ -153,17 +150,10 @@ namespace AccessTrackControlManager
             }
         }
 
-        /// <summary>
-        /// The plate an Inbio's camera read
-        /// </summary>
         private void _device_OnInbioEventTrigger(object sender, DeviceEventReceived e)
         {
-            LprPlateReceived plate = new LprPlateReceived();
-            plate.IdDevice = e.IdDevice;
-            plate.Ip = ((DeviceConnection)sender).Ip;
-            plate.DeviceName = ((DeviceConnection)sender).Name;
-            plate.Plate = e.Number;
-            plate.FileName = "";
+            DeviceConnection device = (DeviceConnection)sender;
+            LprPlateReceived plate = new LprPlateReceived { IdDevice = e.IdDevice, Ip = device.Ip, DeviceName = device.Name, Plate = e.Number, FileName = "" };
             _device_OnLprPlateReceived(sender, plate);
         }
 
@@ -195,19 +185,13 @@ namespace AccessTrackControlManager
             DeviceConnection device = (DeviceConnection)_deviceList[idDevice];
             foreach (DataRow gate in _acTrack.Gates.GetGatesDetailsByDevice(idDevice).Rows)
             {
-                if (gate["idTimeZones"].ToString() == "")
-                    continue;
-
-                if (CheckIfInsideTimezone(_acTrack.AccessTimeZone, _acTrack.Holidays, gate["idTimeZones"].ToString(), true))
-                    device.OpenRelay(Convert.ToInt32(gate["relay"]));
-                else
-                    device.CloseRelay(Convert.ToInt32(gate["relay"]));
+                if (gate["idTimeZones"].ToString() != "")
+                {
+                    SwitchRelay(device, Convert.ToInt32(gate["relay"]), !CheckIfInsideTimezone(_acTrack.AccessTimeZone, _acTrack.Holidays, gate["idTimeZones"].ToString(), true));
+                }
             }
         }
 
-        /// <summary>
-        /// Shows the device's next message
-        /// </summary>
         private void _device_OnPCBoxTV(object state)
         {
             string idDevice = (string)state;
@@ -245,9 +229,6 @@ namespace AccessTrackControlManager
             return false;
         }
 
-        /// <summary>
-        /// Closes the zone's relays when it becomes full, opens them when it has room again
-        /// </summary>
         private void UpdateRelayStatus(AccessLogic.AccessDevices.Devices devices, Zones zones, bool closeEvent, string idAccessZones, string idDevicesRelayControl, int relayNumber, int lastOpenCloseStatus, bool ignoreAutomaticClose, DeviceConnection objDevice, string idDevicesRelayControl2, int relayNumber2, bool inverse, bool inverse2)
         {
             int status = closeEvent ? 1 : 0;
@@ -271,9 +252,6 @@ namespace AccessTrackControlManager
                 device.OpenRelay(relay);
         }
 
-        /// <summary>
-        /// Each LED panel shows its message for the zone's state and the count
-        /// </summary>
         private void UpdateLedPanels(AccessLogic.AccessDevices.Devices devices, bool closeEvent, string registerCapacity, List<DataTable> dtLedPanelMessages)
         {
             foreach (DataTable dt in dtLedPanelMessages)

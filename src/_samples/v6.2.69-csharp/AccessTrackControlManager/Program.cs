@@ -7,9 +7,6 @@ namespace AccessTrackControlManager
 {
     public class Program
     {
-        /// <summary>
-        /// Starts the control manager on the database file (AccessTrack.db by default) and runs until stopped
-        /// </summary>
         public static void Main(string[] args)
         {
             BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(Program).Assembly));

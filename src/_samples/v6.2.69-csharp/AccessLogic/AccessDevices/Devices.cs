@@ -19,9 +19,6 @@ namespace AccessLogic.AccessDevices
 
         private DataLayer _dataLayer;
 
-        /// <summary>
-        /// All rows of devices
-        /// </summary>
         public DataTable DtDevices;
 
         /// <summary>
@@ -106,9 +103,6 @@ namespace AccessLogic.AccessDevices
             return _dataLayer.Query("SELECT * FROM countPeople WHERE idDevices = @0 AND date BETWEEN @1 AND @2 AND (@3 = '' OR type = @3) ORDER BY idCountPeople DESC", idDevices, from, to, type);
         }
 
-        /// <summary>
-        /// Hourly registers (type 1)
-        /// </summary>
         public DataTable GetCountPeopleType(string idDevices, DateTime from, DateTime to)
         {
             return GetCountPeople(idDevices, from, to, "1");

@@ -4,9 +4,6 @@ using System.Data;
 
 namespace AccessLogic.AccessDevices
 {
-    /// <summary>
-    /// A door of a device, and the doors table
-    /// </summary>
     public class Doors
     {
         public enum DoorMovType { STOPED, OPENING, CLOSING }
@@ -21,9 +18,6 @@ namespace AccessLogic.AccessDevices
             _dataLayer = dataLayer;
         }
 
-        /// <summary>
-        /// Puts in deviceDoors[idDevices] a Hashtable IdDoor - Doors of the device
-        /// </summary>
         public Hashtable GetDeviceDoors(Hashtable deviceDoors, string idDevices)
         {
             Hashtable doors = new Hashtable();

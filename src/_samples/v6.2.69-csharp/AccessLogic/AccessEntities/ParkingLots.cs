@@ -9,9 +9,6 @@ namespace AccessLogic.AccessEntities
         public enum MovDirectionType { IN, OUT, BOTH }
     }
 
-    /// <summary>
-    /// Occupation of the parking lot of a controller
-    /// </summary>
     public class ParkingLotSensors
     {
         private DataLayer _dataLayer;
@@ -33,7 +30,6 @@ namespace AccessLogic.AccessEntities
     /// </summary>
     public class IN_OUT_SensorsSequence
     {
-        private Moviments.MovDirectionType _direction;
         private ParkingLotSensors _sensors;
         // idDevices - loops occupied now (input - true), and the order they were occupied in
         private Dictionary<string, Hashtable> _occupied = new Dictionary<string, Hashtable>();
@@ -41,13 +37,9 @@ namespace AccessLogic.AccessEntities
 
         public IN_OUT_SensorsSequence(DataLayer dataLayer, Moviments.MovDirectionType direction, ParkingLotSensors sensors)
         {
-            _direction = direction;
             _sensors = sensors;
         }
 
-        /// <summary>
-        /// Takes a loop's state, returns true when a passage is counted
-        /// </summary>
         public bool Process(string idDevices, int input, int state)
         {
             lock (this)
@@ -73,11 +65,10 @@ namespace AccessLogic.AccessEntities
                 string order = _order[idDevices];
                 _order[idDevices] = "";
 
-                Moviments.MovDirectionType direction = order == "12" ? Moviments.MovDirectionType.IN : Moviments.MovDirectionType.OUT;
-                if (order.Length < 2 || (_direction != Moviments.MovDirectionType.BOTH && direction != _direction))
+                if (order.Length < 2)
                     return false;
 
-                _sensors.AddMoviment(idDevices, direction);
+                _sensors.AddMoviment(idDevices, order == "12" ? Moviments.MovDirectionType.IN : Moviments.MovDirectionType.OUT);
                 return true;
             }
         }
@@ -94,14 +85,10 @@ namespace AccessLogic.AccessEntities
         public int Port;
     }
 
-    /// <summary>
-    /// A panel of a parking lot with the lot's free places, and the table of them
-    /// </summary>
     public class ParkingLotsPanels
     {
         private DataLayer _dataLayer;
 
-        public string IdParkingLots;
         public string IdDevices;
         public int FreePlaces;
         public Panels DisplayPanel;
@@ -114,19 +101,14 @@ namespace AccessLogic.AccessEntities
         public ParkingLotsPanelsCollection GetAllParkingLotsPanelsColl()
         {
             ParkingLotsPanelsCollection coll = new ParkingLotsPanelsCollection();
-            DataTable dt = _dataLayer.Query("SELECT l.idParkingLots, l.idDevices, l.capacity - l.occupied AS freePlaces, p.idPanels, p.ipAdress, p.port FROM parkingLots l " +
+            DataTable dt = _dataLayer.Query("SELECT l.idDevices, l.capacity - l.occupied AS freePlaces, p.idPanels, p.ipAdress, p.port FROM parkingLots l " +
                 "JOIN parkingLotsPanels lp ON lp.idParkingLots = l.idParkingLots JOIN panels p ON p.idPanels = lp.idPanels");
 
             foreach (DataRow row in dt.Rows)
             {
-                ParkingLotsPanels item = new ParkingLotsPanels(_dataLayer);
-                item.IdParkingLots = row["idParkingLots"].ToString();
-                item.IdDevices = row["idDevices"].ToString();
+                ParkingLotsPanels item = new ParkingLotsPanels(_dataLayer) { IdDevices = row["idDevices"].ToString() };
                 item.FreePlaces = System.Convert.ToInt32(row["freePlaces"]);
-                item.DisplayPanel = new Panels();
-                item.DisplayPanel.IdPanels = row["idPanels"].ToString();
-                item.DisplayPanel.IpAdress = row["ipAdress"].ToString();
-                item.DisplayPanel.Port = System.Convert.ToInt32(row["port"]);
+                item.DisplayPanel = new Panels { IdPanels = row["idPanels"].ToString(), IpAdress = row["ipAdress"].ToString(), Port = System.Convert.ToInt32(row["port"]) };
                 coll.Add(item);
             }
             return coll;

@@ -17,9 +17,6 @@ namespace AccessLogic.AccessEntities
             return _dataLayer.Query("SELECT z.* FROM accessZones z JOIN accessZonesDevices d ON d.idAccessZones = z.idAccessZones WHERE d.idDevices = @0", idDevices);
         }
 
-        /// <summary>
-        /// Devices of the zone, with their type
-        /// </summary>
         public DataTable GetAllAccessZonesDevices(string idAccessZones)
         {
             return _dataLayer.Query("SELECT d.idDevices, v.type FROM accessZonesDevices d JOIN devices v ON v.idDevices = d.idDevices WHERE d.idAccessZones = @0", idAccessZones);
@@ -40,9 +37,6 @@ namespace AccessLogic.AccessEntities
             _dataLayer = dataLayer;
         }
 
-        /// <summary>
-        /// Intervals of the time zone: weekDay, startTime, endTime
-        /// </summary>
         public DataTable GetTimeZoneIntervals(string idTimeZones)
         {
             return _dataLayer.Query("SELECT * FROM timeZones WHERE idTimeZones = @0", idTimeZones);
