@@ -100,17 +100,17 @@ namespace AccessTrackControlManager
 
         private void BuildPanelsList()
         {
-            ParkingLotsPanelsCollection paneslls = _acTrack.ParkingLotsPanels.GetAllParkingLotsPanelsColl();
+            ParkingLotsPanelsCollection panels = _acTrack.ParkingLotsPanels.GetAllParkingLotsPanelsColl();
 
             _panelsList = new Dictionary<string, PanelConnection>();
 
             try
             {
-                for (int i = 0; i < paneslls.Count; i++)
+                for (int i = 0; i < panels.Count; i++)
                 {
-                    if (!_panelsList.ContainsKey(paneslls[i].DisplayPanel.IdPanels))
+                    if (!_panelsList.ContainsKey(panels[i].DisplayPanel.IdPanels))
                     {
-                        _panelsList.Add(paneslls[i].DisplayPanel.IdPanels, new PanelConnection(paneslls[i].DisplayPanel.IpAdress, paneslls[i].DisplayPanel.Port));
+                        _panelsList.Add(panels[i].DisplayPanel.IdPanels, new PanelConnection(panels[i].DisplayPanel.IpAdress, panels[i].DisplayPanel.Port));
                     }
                 }
 
@@ -225,14 +225,14 @@ namespace AccessTrackControlManager
 
                     _deviceDoors = _acTrack.Doors.GetDeviceDoors(_deviceDoors, idx);
 
-                    foreach (string rekey in _deviceDoors.Keys)
+                    foreach (string idDevice in _deviceDoors.Keys)
                     {
-                        Hashtable ht = (Hashtable)_deviceDoors[rekey];
+                        Hashtable ht = (Hashtable)_deviceDoors[idDevice];
 
                         foreach (int doorKey in ht.Keys)
                         {
                             AccessLogic.AccessDevices.Doors door = (AccessLogic.AccessDevices.Doors)ht[doorKey];
-                            AccessUtils.AccessUtils.Log.Debug("door for id Device : " + rekey + " doorType : " + door.DoorTypeName + " idDoorType : " + door.IdDoor);
+                            AccessUtils.AccessUtils.Log.Debug("door for id Device : " + idDevice + " doorType : " + door.DoorTypeName + " idDoorType : " + door.IdDoor);
                         }
                     }
                 }
@@ -504,11 +504,11 @@ namespace AccessTrackControlManager
                         }
                     case Devices.DeviceType.Pcbox:
 
-                        DataTable devicesInbio = _acTrack.Devs.GetDevicesById(_device.IdDevice);
-                        if (devicesInbio != null && devicesInbio.Rows.Count > 0)
+                        DataTable devicesPcbox = _acTrack.Devs.GetDevicesById(_device.IdDevice);
+                        if (devicesPcbox != null && devicesPcbox.Rows.Count > 0)
                         {
                             TimerCallback timerCallback = new TimerCallback(_device_OnPCBoxTV);
-                            timerPCBoxTV.Add(_device.IdDevice, new Timer(timerCallback, _device.IdDevice, 5000, Convert.ToInt32(devicesInbio.Rows[0]["secondsLinesSwitchTemplateDynamic"]) * 1000));
+                            timerPCBoxTV.Add(_device.IdDevice, new Timer(timerCallback, _device.IdDevice, 5000, Convert.ToInt32(devicesPcbox.Rows[0]["secondsLinesSwitchTemplateDynamic"]) * 1000));
                         }
 
                         break;
@@ -543,7 +543,7 @@ namespace AccessTrackControlManager
 
             if (e.Plate.ToUpper() == "NO PLATE")
             {
-                AccessUtils.AccessUtils.Log.Debug(string.Format("No plate received, ignore"));
+                AccessUtils.AccessUtils.Log.Debug("No plate received, ignore");
                 return;
             }
 
