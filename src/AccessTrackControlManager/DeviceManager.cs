@@ -586,12 +586,12 @@ namespace AccessTrackControlManager
 
                 devices.UpdateDevicesLastCommunication(idDevices);
 
-                DateTime maxDate = DateTime.Now.Date;
-                DateTime minDate = maxDate.AddDays(1).AddSeconds(-1);
+                DateTime minDate = DateTime.Now.Date;
+                DateTime maxDate = minDate.AddDays(1).AddSeconds(-1);
 
                 if (type != "784a4bb1-4c4b-43e6-8207-e575c8643e60")
                 {
-                    DataTable countPeopleManualValue = devices.GetCountPeopleManualValuesByDevice(idDevices, maxDate, minDate);
+                    DataTable countPeopleManualValue = devices.GetCountPeopleManualValuesByDevice(idDevices, minDate, maxDate);
                     if (countPeopleManualValue != null && countPeopleManualValue.Rows.Count > 0)
                     {
                         foreach (DataRow row in countPeopleManualValue.Rows)
